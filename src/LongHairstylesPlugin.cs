@@ -4,41 +4,37 @@ using HarmonyLib;
 using Jotunn.Managers;
 using System;
 
-namespace LongHairstyles
+namespace LongHairstyles;
+
+[BepInPlugin(Guid, "LongHairstyles", "1.0.0")]
+public class LongHairstylesPlugin : BaseUnityPlugin
 {
-    [BepInPlugin(Guid, "LongHairstyles", "1.0.0")]
-    public class LongHairstylesPlugin : BaseUnityPlugin
+    public const string Guid = "LongHairstyles";
+
+    internal static ManualLogSource Log;
+
+    private void Awake()
     {
-        public const string Guid = "LongHairstyles";
+        Log = Logger;
+        HairFit.Diagnostics = Config.Bind("General", "Diagnostics", false, "Logs [test] lines.").Value;
+        HairSwaySim.Amount = Config.Bind("Sway", "SwayAmount", 1f, "How far the hair swings; 0 keeps it still.").Value;
+        HairSwaySim.WindAmount = Config.Bind("Sway", "WindAmount", 1f, "How hard the wind pushes the hair.").Value;
+        new Harmony(Guid).PatchAll();
+        PrefabManager.OnVanillaPrefabsAvailable += AddStyles;
+    }
 
-        internal static ManualLogSource Log;
-
-        private bool _diagnostics;
-
-        private void Awake()
+    private void AddStyles()
+    {
+        var player = PrefabManager.Instance.GetPrefab("Player").GetComponent<VisEquipment>();
+        foreach (var def in HairDefs.All)
         {
-            Log = Logger;
-            _diagnostics = HairFit.Diagnostics = Config.Bind("General", "Diagnostics", false, "Logs [test] lines at load and when a worn style changes fit.").Value;
-            HairSwaySim.Amount = Config.Bind("Sway", "SwayAmount", 1f, "How far the hair swings; 0 keeps it still.").Value;
-            HairSwaySim.WindAmount = Config.Bind("Sway", "WindAmount", 1f, "How hard the wind pushes the hair.").Value;
-            new Harmony(Guid).PatchAll();
-            PrefabManager.OnVanillaPrefabsAvailable += AddStyles;
-        }
-
-        private void AddStyles()
-        {
-            var player = PrefabManager.Instance.GetPrefab("Player").GetComponent<VisEquipment>();
-            foreach (var def in HairDefs.All)
+            try
             {
-                // One broken style is left out; the others still load.
-                try
-                {
-                    HairFactory.Add(def, player, _diagnostics);
-                }
-                catch (Exception e)
-                {
-                    Log.LogError($"{def.Id} was not added: {e.Message}");
-                }
+                HairFactory.Add(def, player, HairFit.Diagnostics);
+            }
+            catch (Exception e)
+            {
+                Log.LogError($"{def.Id} was not added: {e.Message}");
             }
         }
     }

@@ -26,7 +26,7 @@ namespace BepInEx
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile(Path.Combine("BepInEx", "config", info.GUID + ".cfg"));
+            Config = new ConfigFile($"BepInEx/config/{info.GUID}.cfg");
         }
     }
 }
@@ -39,17 +39,14 @@ namespace BepInEx.Logging
 
         public ManualLogSource(string source) => _source = source;
 
-        public void LogInfo(object data) => Log("Info", data);
-        public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
-
-        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{_source}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"[Info   :{_source}] {data}");
+        public void LogWarning(object data) => Console.WriteLine($"[Warning:{_source}] {data}");
+        public void LogError(object data) => Console.WriteLine($"[Error  :{_source}] {data}");
     }
 }
 
 namespace BepInEx.Configuration
 {
-    // Reads the "Key = Value" lines of the file, when it exists.
     public class ConfigFile
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
@@ -58,18 +55,16 @@ namespace BepInEx.Configuration
         {
             if (File.Exists(path))
                 foreach (var line in File.ReadAllLines(path))
-                    if (!line.StartsWith("#") && line.Split('=') is { Length: 2 } pair)
+                    if (line.Split('=') is { Length: 2 } pair)
                         _values[pair[0].Trim()] = pair[1].Trim();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            new ConfigEntry<T>(_values.TryGetValue(key, out var text) ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue);
+            new ConfigEntry<T> { Value = _values.TryGetValue(key, out var text) ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue };
     }
 
     public class ConfigEntry<T>
     {
-        public readonly T Value;
-
-        public ConfigEntry(T value) => Value = value;
+        public T Value;
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the game: its classes that LongHairstyles uses, with the members called, and Game.Start,
-// which makes the game's own prefabs, then does the mod loader's part and Jotunn's.
+// Stand-in for the game: the members called of its classes, and Game.Start, which makes the game's own
+// prefabs, then does the mod loader's part and Jotunn's.
 using BepInEx;
 using Jotunn.Managers;
 using System.Collections.Generic;
@@ -25,13 +25,10 @@ public static class Game
         body.rootBone = hips;
         var visual = player.AddComponent<VisEquipment>();
         visual.m_bodyModel = body;
-        var bindPoses = body.bones.Select(bone => bone.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray();
-        visual.m_models = new[] { "body_m", "body_f" }.Select(name => new VisEquipment.PlayerModel { m_mesh = new Mesh { name = name, bindposes = bindPoses } }).ToArray();
-        body.sharedMesh = visual.m_models[0].m_mesh;
+        body.sharedMesh = new Mesh();
+        visual.m_models = new[] { body.sharedMesh, body.sharedMesh }.Select(mesh => new VisEquipment.PlayerModel { m_mesh = mesh }).ToArray();
         Prefabs.AddRange(new[] { player, new GameObject("Hair6"), new GameObject("HelmetRootCrown") });
-        var hair = Child("attach_skin", Prefabs[1], 0f).AddComponent<SkinnedMeshRenderer>();
-        hair.sharedMesh = new Mesh();
-        hair.sharedMaterials = new[] { new Material(new Shader("Custom/Creature")) { name = "hair" } };
+        Child("attach_skin", Prefabs[1], 0f).AddComponent<SkinnedMeshRenderer>().sharedMaterials = new[] { new Material(new Shader("Custom/Creature")) { name = "hair" } };
         Child("attach", Prefabs[2], 0f).AddComponent<Renderer>().sharedMaterials = new[] { new Material(new Shader("Standard")) { name = "crown" } };
         foreach (var item in Prefabs.Skip(1))
         {
@@ -55,13 +52,7 @@ public static class Game
 
 public static class StringExtensions
 {
-    public static int GetStableHashCode(this string text)
-    {
-        uint hash = 2166136261;
-        foreach (var character in text)
-            hash = (hash ^ character) * 16777619;
-        return (int)hash;
-    }
+    public static int GetStableHashCode(this string text) => text.Aggregate(17, (hash, character) => hash * 31 + character);
 }
 
 public class ObjectDB
@@ -76,23 +67,11 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
-    public class ItemData
-    {
-        public SharedData m_shared = new SharedData();
-    }
+    public class ItemData { public SharedData m_shared = new SharedData(); }
 
-    public class SharedData
-    {
-        public string m_name;
-        public int m_toolTier;
-        public List<HelmetHairSettings> m_helmetHairSettings;
-    }
+    public class SharedData { public string m_name; public int m_toolTier; public List<HelmetHairSettings> m_helmetHairSettings; }
 
-    public class HelmetHairSettings
-    {
-        public string m_setting;
-        public GameObject m_hairPrefab;
-    }
+    public class HelmetHairSettings { public string m_setting; public GameObject m_hairPrefab; }
 }
 
 public class Player : MonoBehaviour
@@ -121,19 +100,15 @@ public class VisEquipment : MonoBehaviour
     private string m_hairItem = "";
     private int m_modelIndex, m_currentModelIndex, m_currentHairItemHash;
     private GameObject m_hairItemInstance;
-    private Vector3 m_hairColor = new Vector3(1f, 1f, 1f);
+    private Vector3 m_hairColor;
 
-    public class PlayerModel
-    {
-        public Mesh m_mesh;
-    }
+    public class PlayerModel { public Mesh m_mesh; }
 
     public void SetHairItem(string name) => m_hairItem = name;
     public void SetModel(int index) => m_modelIndex = index;
 
     private void LateUpdate() => UpdateEquipmentVisuals();
 
-    // On a new hair item, puts a copy of its attach_skin under the character, on the body's bones.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateEquipmentVisuals()
     {
@@ -143,7 +118,6 @@ public class VisEquipment : MonoBehaviour
             return;
         if (m_hairItemInstance)
             Destroy(m_hairItemInstance);
-        m_hairItemInstance = null;
         m_currentHairItemHash = hash;
         var item = ObjectDB.instance.GetItemPrefab(hash);
         if (!item)

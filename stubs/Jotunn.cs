@@ -1,6 +1,5 @@
-// Stand-in for Jotunn, the modding library: cloning items from the game's prefabs and registering them.
+// Stand-in for Jotunn, the modding library: items cloned from the game's prefabs and registered.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -11,7 +10,6 @@ namespace Jotunn.Entities
         public readonly GameObject ItemPrefab;
         public readonly ItemDrop ItemDrop;
 
-        /// <summary>Clones the base prefab under the new name; ItemPrefab is null when there is no such prefab.</summary>
         public CustomItem(string name, string basePrefabName)
         {
             var basePrefab = Managers.PrefabManager.Instance.GetPrefab(basePrefabName);
@@ -29,12 +27,10 @@ namespace Jotunn.Managers
     public class ItemManager
     {
         public static readonly ItemManager Instance = new ItemManager();
-        private readonly HashSet<string> _added = new HashSet<string>();
 
-        /// <summary>Refuses an item with no prefab or a name already added; registers the others with the game.</summary>
         public bool AddItem(Entities.CustomItem item)
         {
-            if (!item.ItemPrefab || !_added.Add(item.ItemPrefab.name))
+            if (!item.ItemPrefab || ObjectDB.instance.m_items.Any(added => added.name == item.ItemPrefab.name))
                 return false;
             ObjectDB.instance.m_items.Add(item.ItemPrefab);
             return true;
