@@ -18,6 +18,6 @@ foreach (var id in args.Length > 0 ? args : HairDefs.All.Select(def => def.Id).T
         var hair = visual.GetComponentsInChildren<HairFit>().FirstOrDefault()?.Renderer;
         Console.WriteLine(!hair ? $"{id}: no such hair item" : $"{id}, body model {model}, wind {wind}: {hair.sharedMesh.name}, " +
             $"{string.Join("/", hair.sharedMaterials.Select(material => material.name))}, {hair.bones.Length} bones, {hair.sharedMesh.bindposes.Length} bind poses, " +
-            string.Join(", ", hair.bones.Skip(3).Select(bone => $"sway bone {bone.name} at {bone.localPosition}")));
+            string.Join(", ", hair.bones.Skip(3).Select(bone => $"sway bone {bone.name} {bone.localPosition.x:0.00} downwind")));
     }
 }

@@ -17,7 +17,7 @@ public class Object
 
     public Object() => All.Add(this);
 
-    public virtual string name { get; set; } = "";
+    public virtual string name { get; set; }
 
     public static implicit operator bool(Object obj) => obj != null && !obj.destroyed;
 
@@ -145,8 +145,6 @@ public class Transform : Component
 
 public class MonoBehaviour : Component
 {
-    internal bool started;
-
     internal void Call(string method) => GetType().GetMethod(method, Declared)?.Invoke(this, null);
 }
 
@@ -229,8 +227,6 @@ public struct Vector3
 
     public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta) =>
         (target - current).magnitude <= maxDistanceDelta ? target : current + (target - current) * (maxDistanceDelta / (target - current).magnitude);
-
-    public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
 }
 
 public struct Matrix4x4
@@ -260,6 +256,8 @@ public static class Mathf
 
 public static class Time
 {
+    private static readonly HashSet<MonoBehaviour> Started = new HashSet<MonoBehaviour>();
+
     public static float deltaTime { get; private set; }
 
     public static void RunFrame(float seconds)
@@ -267,11 +265,8 @@ public static class Time
         deltaTime = seconds;
         foreach (var script in Object.All.OfType<MonoBehaviour>().ToArray())
         {
-            if (script && !script.started)
-            {
-                script.started = true;
+            if (script && Started.Add(script))
                 script.Call("Start");
-            }
             if (script)
                 script.Call("LateUpdate");
         }

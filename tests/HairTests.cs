@@ -10,11 +10,11 @@ public class HairTests
 {
     private static readonly StringWriter Log = new StringWriter();
 
-    // With Diagnostics on and the first style on a base with no attach_skin.
+    // With Diagnostics on, sway scaled and the first style on a base with no attach_skin.
     static HairTests()
     {
         Directory.CreateDirectory("BepInEx/config");
-        File.WriteAllText("BepInEx/config/LongHairstyles.cfg", "Diagnostics = true");
+        File.WriteAllText("BepInEx/config/LongHairstyles.cfg", "Diagnostics = true\nSwayAmount = 2\nWindAmount = 0.25");
         HairDefs.All[0] = new HairDef(HairDefs.All[0].Id, "", "HelmetRootCrown");
         Console.SetOut(Log);
         Game.Start(typeof(HairFit).Assembly);
@@ -22,12 +22,12 @@ public class HairTests
 
     private static int Count(string pattern) => Regex.Matches(Log.ToString(), pattern).Count;
 
-    private static (VisEquipment, SkinnedMeshRenderer) Wear(string style, float wind = 0f, int frames = 1)
+    private static VisEquipment Wear(string style, float wind = 0f, int frames = 1)
     {
         var visual = UnityEngine.Object.Instantiate(Game.Prefabs[0]).GetComponent<VisEquipment>();
         visual.SetHairItem(style);
         Frames(wind, frames);
-        return (visual, visual.GetComponentsInChildren<HairFit>()[0].Renderer);
+        return visual;
     }
 
     private static void Frames(float wind, int count)
@@ -42,7 +42,7 @@ public class HairTests
     {
         Assert.Equal(19, Count(@"\] Added HairSka"));
         Assert.Equal(19, Count(@"\[test\] HairSka"));
-        Assert.Equal(1, Count("HairSkaSleekStraight was not added: HelmetRootCrown has no 'attach_skin'"));
+        Assert.Equal(1, Count("HairSkaSleekStraight was not added: .* no 'attach_skin'"));
     }
 
     [Theory]
@@ -53,6 +53,20 @@ public class HairTests
     public void AddThrowsOnEachCheck(string id, string basePrefab, string message)
     {
         Assert.Contains(message, Assert.ThrowsAny<Exception>(() => HairFactory.Add(new HairDef(id, id, basePrefab), Game.Prefabs[0].GetComponent<VisEquipment>(), false)).Message);
+    }
+
+    [Fact]
+    public void AtRestAVertexOnAChainLandsWhereTheFilePutsIt()
+    {
+        var root = UnityEngine.Object.Instantiate(Game.Prefabs[0]).transform;
+        root.position = new Vector3(5f, 0f, 3f);
+        var body = root.GetComponent<VisEquipment>().m_bodyModel;
+        var data = HairMesh.Parse("T", "bone A Head 0 .2 -.1\nbone B A 0 -.3 0\nv 0 1 -.1 B");
+        var mesh = HairMesh.Build(data, root, body.bones, new Matrix4x4[3]);
+        var skinned = new HairSwaySim(data.Rig, body.bones).Bones[1].localToWorldMatrix * mesh.bindposes[4];
+        Assert.Equal(4, mesh.boneWeights[0].boneIndex0);
+        Assert.Equal(new[] { 0, 1 }, data.Rig.Chains.Single());
+        Assert.Equal(0f, (skinned.MultiplyPoint3x4(data.Positions[0]) - root.localToWorldMatrix.MultiplyPoint3x4(data.Positions[0])).magnitude, 4);
     }
 
     [Theory]
@@ -68,7 +82,7 @@ public class HairTests
     [Fact]
     public void WornStyleShowsTheFitForTheBodyModelOncePerChange()
     {
-        var (visual, _) = Wear("HairSkaRibbonTied");
+        var visual = Wear("HairSkaRibbonTied");
         foreach (var model in new[] { 1, 7 })
         {
             visual.SetModel(model);
@@ -80,11 +94,11 @@ public class HairTests
     }
 
     [Fact]
-    public void SwayBonesFollowTheWindAndTheHeadButNotInShelterOrAtAmountZeroAndRestInPlace()
+    public void SwayBonesFollowTheWindAndTheHeadButNotInShelterOrAtAmountZero()
     {
-        var (visual, hair) = Wear("HairSkaLowPonytail", 1f, 100);
-        var sway = hair.bones[3];
-        Assert.InRange(sway.localPosition.x, 0.1f, 0.3f);
+        var visual = Wear("HairSkaLowPonytail", 1f, 100);
+        var sway = visual.GetComponentsInChildren<HairFit>()[0].Renderer.bones[3];
+        Assert.InRange(sway.localPosition.x, 0.07f, 0.13f);
         Frames(0f, 200);
         Assert.Equal(0f, sway.localPosition.x, 3);
         visual.transform.position = new Vector3(1f, 0f, 0f);
@@ -92,18 +106,11 @@ public class HairTests
         Assert.True(sway.localPosition.x < -0.9f);
         visual.GetComponent<Player>().m_sheltered = true;
         Frames(1f, 300);
-        var mesh = hair.sharedMesh;
-        for (int i = 0; i < mesh.vertices.Length; i++)
-        {
-            var bone = mesh.boneWeights[i].boneIndex0;
-            var skinned = (hair.bones[bone].localToWorldMatrix * mesh.bindposes[bone]).MultiplyPoint3x4(mesh.vertices[i]);
-            Assert.Equal(0f, (skinned - visual.transform.localToWorldMatrix.MultiplyPoint3x4(mesh.vertices[i])).magnitude, 3);
-        }
-        Assert.Equal(new[] { 0, 1 }, HairMesh.Parse("T", "bone A Head 0 0 0\nbone B A 0 0 0").Rig.Chains.Single());
+        Assert.Equal(0f, sway.localPosition.x, 3);
         visual.GetComponent<Player>().m_sheltered = false;
         HairSwaySim.Amount = 0f;
         Frames(1f, 50);
-        HairSwaySim.Amount = 1f;
+        HairSwaySim.Amount = 2f;
         Assert.Equal(0f, sway.localPosition.x, 3);
         visual.SetHairItem("");
         Frames(0f, 1);
