@@ -3,6 +3,7 @@ using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -211,8 +212,8 @@ namespace LongHairstyles
         /// <summary>
         /// Hashes of registered styles; the patch ignores every other hair item.
         /// </summary>
-        private static readonly System.Collections.Generic.HashSet<int> Hashes = new System.Collections.Generic.HashSet<int>();
-        private static readonly System.Collections.Generic.Dictionary<string, HairMesh.Rig> Rigs = new System.Collections.Generic.Dictionary<string, HairMesh.Rig>();
+        private static readonly HashSet<int> Hashes = new HashSet<int>();
+        private static readonly Dictionary<string, HairMesh.Rig> Rigs = new Dictionary<string, HairMesh.Rig>();
 
         private bool _rigged;
 
