@@ -68,8 +68,8 @@ namespace LongHairstyles
 
             // Bounds are computed in the root bone's space, falling back to the first bone when
             // the body has no root bone.
-            var rigPose = renderer.rootBone ? renderer.rootBone : renderer.bones[0];
-            skins[0].localBounds = HairMesh.BoundsFor(datasets[0], player.transform, rigPose);
+            var rootBone = renderer.rootBone ? renderer.rootBone : renderer.bones[0];
+            skins[0].localBounds = HairMesh.BoundsFor(datasets[0], player.transform, rootBone);
             // Submesh 0 keeps the base style's hair material, 1 is gold and any further one is
             // ribbon. Three submeshes give hair, gold, ribbon.
             skins[0].sharedMaterials = Enumerable.Range(0, meshes[0].subMeshCount).Select(m => m == 1 ? AccessoryMaterial() : m == 0 ? hairMaterial : RibbonMaterial()).ToArray();
@@ -233,12 +233,12 @@ namespace LongHairstyles
 
             try
             {
-                var mesh = Renderer.bones;
-                var sim = new HairSwaySim(rig, mesh);
+                var bones = Renderer.bones;
+                var sim = new HairSwaySim(rig, bones);
 
                 // Sway bones go after the existing bones, so their indices start at the old bone
                 // count.
-                Renderer.bones = mesh.Concat(sim.Bones).ToArray();
+                Renderer.bones = bones.Concat(sim.Bones).ToArray();
                 gameObject.AddComponent<HairSwayDriver>().Sim = sim;
             }
             catch (Exception e)
