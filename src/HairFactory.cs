@@ -282,14 +282,13 @@ namespace LongHairstyles
                 if (Diagnostics && !fit.Reported)
                 {
                     fit.Reported = true;
-                    var color = ___m_hairColor;
                     var materials = string.Join(", ", fit.Renderer.sharedMaterials.Select(material => material ? $"{material.name} ({material.shader.name})" : "missing"));
                     var driver = fit.GetComponent<HairSwayDriver>();
                     LongHairstylesPlugin.Log.LogInfo(
                         $"[test] {__instance.gameObject.name} wears {fit.Style}: body shape {___m_currentModelIndex}, fit {shape} shown ({fit.Renderer.sharedMesh.name}), " +
                         $"{fit.Renderer.bones.Length} bones for {fit.Renderer.sharedMesh.bindposes.Length} bind poses, " +
                         $"sway {(driver ? $"on with {driver.BoneCount} bones, amount {HairSwaySim.Amount:0.##}, wind {HairSwaySim.WindAmount:0.##}" : "off")}, " +
-                        $"materials: {materials}, hair colour ({color.x:0.##}, {color.y:0.##}, {color.z:0.##})");
+                        $"materials: {materials}, hair colour ({___m_hairColor.x:0.##}, {___m_hairColor.y:0.##}, {___m_hairColor.z:0.##})");
                 }
             }
         }
